@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace TelroNex
 {
+    internal enum LanguageOption { English, Turkish }
+
     // Player-facing localization for the mod. The Turkish item-name table is authored as ASCII (only a/c/e/g/i/o/s/u, no Turkish special
     // characters), so any game font that lacks a Turkish glyph can still display the names; ForFont additionally falls back letter-by-letter
     // for accented letters the given font lacks.

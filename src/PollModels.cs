@@ -2,6 +2,18 @@ using System.Collections.Generic;
 
 namespace TelroNex
 {
+    internal enum OptionKind { Enemy, Item, Scrap }
+
+    internal enum PollHudPhase { Hidden, Open, Result }
+
+    internal enum PollResultKind { None, Spawned, SpawnFailed, NoVotesSkipped }
+
+    internal enum PollFailureReasonCode { None, Unknown, General, NotInGame, NotHost, ShipNotLanded, Blocked, NestMissing, Cooldown, EnemyCap, EnemyLimit, NoEligiblePlayer, NoWalkableSpot, ItemNoEligiblePlayer, ItemBlocked, ItemSpawnFailed }
+
+    internal enum NoVotesOption { Random, Skip }
+
+    internal enum HudAnchor { TopLeft, TopRight, BottomLeft, BottomRight }
+
     internal sealed class PollOption
     {
         internal const string NetworkItemPrefix = "\u001FDalvatixItem:";
