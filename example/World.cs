@@ -31,6 +31,8 @@ namespace TelroNex.Example
         static readonly Vector3 OutsideSpot = new Vector3(0f, 0f, 0f), InsideSpot = new Vector3(0f, -200f, 0f);
 
         readonly List<GameObject> roots = new List<GameObject>();
+        // Enemy types, items, levels and prefabs: loaded assets that outlive scenes.
+        readonly List<UnityEngine.Object> assets = new List<UnityEngine.Object>();
         public Plugin Plugin { get; private set; }
         public NetworkManager Network { get; private set; }
         public StartOfRound Round { get; private set; }
@@ -55,6 +57,7 @@ namespace TelroNex.Example
             Directory.CreateDirectory(configPath);
             Paths.ConfigPath = configPath;
             LethalConfigManager.Items.Clear();
+            LethalConfigManager.AutoGenSkipped = false;
             NavMesh.WalkableAreas.Clear();
             // Outside ground around the ship and the facility floor far below it.
             NavMesh.WalkableAreas.Add((new Vector3(-60f, 0f, -60f), new Vector3(60f, 0f, 60f)));
@@ -70,6 +73,8 @@ namespace TelroNex.Example
                 type.isOutsideEnemy = outside;
                 type.isDaytimeEnemy = daytime;
                 prefab.GetComponent<EnemyAI>().enemyType = type;
+                assets.Add(prefab);
+                assets.Add(type);
                 return enemies[name] = type;
             }
             var inside = new[] { "Flowerman", "Centipede", "Crawler", "Blob", "Hoarding bug", "Puffer", "Jester", "Spring", "Girl", "Bunker Spider", "Nutcracker" }.Select(n => Enemy(n)).ToList();
@@ -91,6 +96,8 @@ namespace TelroNex.Example
                 item.creditsWorth = credits;
                 item.restingRotation = new Vector3(0f, 90f, 0f);
                 prefab.GetComponent<GrabbableObject>().itemProperties = item;
+                assets.Add(prefab);
+                assets.Add(item);
                 return item;
             }
             var scrapItems = new[] { MakeItem("Large axle", true, 60, 90, 0), MakeItem("Gold bar", true, 102, 210, 0), MakeItem("Bottles", true, 44, 56, 0), MakeItem("Apparatus", true, 80, 80, 0) };
@@ -112,6 +119,7 @@ namespace TelroNex.Example
                 level.OutsideEnemies.AddRange(outsideList.Select(t => new SpawnableEnemyWithRarity { enemyType = t, rarity = 10 }));
                 level.DaytimeEnemies.AddRange(daytimeList.Select(t => new SpawnableEnemyWithRarity { enemyType = t, rarity = 10 }));
                 levels.Add(level);
+                assets.Add(level);
                 return level;
             }
             Level("41 Experimentation", inside.Take(6), outsideEnemies.Take(2), daytime);
@@ -333,11 +341,13 @@ namespace TelroNex.Example
             return true;
         }
 
-        /// <summary>Destroys the world, the plugin and whatever the round left in the scene.</summary>
+        /// <summary>Destroys the world, its assets, the plugin and whatever the round left in the scene.</summary>
         public void Dispose()
         {
             foreach (GameObject go in roots) UnityEngine.Object.Destroy(go);
             roots.Clear();
+            foreach (UnityEngine.Object asset in assets) UnityEngine.Object.Destroy(asset);
+            assets.Clear();
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).Select(t => t.gameObject))
                 if (go.scene.name != "DontDestroyOnLoad") UnityEngine.Object.Destroy(go);
         }

@@ -12,7 +12,8 @@ namespace LethalConfig
     {
         /// <summary>Stand-in only: the items added, in order.</summary>
         public static readonly List<BaseConfigItem> Items = new List<BaseConfigItem>();
-        public static bool AutoGenSkipped { get; private set; }
+        /// <summary>Stand-in only: whether SkipAutoGen was called (the example resets it per world).</summary>
+        public static bool AutoGenSkipped { get; set; }
         public static void SkipAutoGen() => AutoGenSkipped = true;
         public static void AddConfigItem(BaseConfigItem configItem) => Items.Add(configItem);
     }
