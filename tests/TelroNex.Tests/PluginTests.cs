@@ -40,8 +40,7 @@ namespace TelroNex.Tests
             var items = LethalConfigManager.Items;
             BaseConfigItem Item(string key) => items.Single(i => i.BaseConfigEntry?.Definition.Key == key);
             Assert.True(LethalConfigManager.AutoGenSkipped);
-            // Menu.LogHierarchy and Menu.CustomTitle are left out: see the skipped test below.
-            foreach (var definition in h.Plugin.Config.Keys.Where(d => d.Section != "Menu"))
+            foreach (var definition in h.Plugin.Config.Keys)
                 Assert.Contains(items, i => definition.Equals(i.BaseConfigEntry?.Definition));
             var cooldown = Assert.IsType<FloatSliderConfigItem>(Item("UserCooldownSeconds"));
             Assert.Equal((0f, 300f, false), (cooldown.Options.Min, cooldown.Options.Max, cooldown.RequiresRestart));
@@ -53,14 +52,6 @@ namespace TelroNex.Tests
             Assert.IsType<TextInputFieldConfigItem>(Item("Prefix"));
             Assert.IsType<EnumDropDownConfigItem<LanguageOption>>(Item("Language"));
             Assert.Single(items.OfType<GenericButtonConfigItem>(), b => b.Name == "Reconnect Kick" && b.Section == "Kick");
-        }
-
-        [Fact(Skip = "Fault in the first commit: Plugin.Awake does not pass Menu.LogHierarchy and Menu.CustomTitle to LethalConfigSupport.Register")]
-        public void LethalConfigMenuHoldsTheMenuSettings()
-        {
-            using var h = new Harness();
-            foreach (var definition in h.Plugin.Config.Keys.Where(d => d.Section == "Menu"))
-                Assert.Contains(LethalConfigManager.Items.OfType<BoolCheckBoxConfigItem>(), i => definition.Equals(i.BaseConfigEntry.Definition));
         }
 
         [Fact]
