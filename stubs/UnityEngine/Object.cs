@@ -321,7 +321,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
+        /// <summary>Stand-in only: every line logged here, as ManualLogSource.Written.</summary>
+        public static event Action<string> Written;
+        public static void Log(object message) { Console.WriteLine(message); Written?.Invoke(message?.ToString()); }
+        public static void LogException(Exception exception) => Log("[Exception] " + exception);
     }
 }

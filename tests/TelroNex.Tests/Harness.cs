@@ -30,6 +30,7 @@ namespace TelroNex.Tests
                 return new[] { "[" + line.Substring(0, dot) + "]", line.Substring(dot + 1) };
             }));
             ManualLogSource.Written += OnLog;
+            UnityEngine.Debug.Written += OnLog;
             World = World.Create(ConfigPath, true, 0, lethalConfig, otherPlugins);
             World.Output = line => { lock (log) log.Add(line); };
         }
@@ -53,6 +54,7 @@ namespace TelroNex.Tests
         public void Dispose()
         {
             ManualLogSource.Written -= OnLog;
+            UnityEngine.Debug.Written -= OnLog;
             World.Dispose();
         }
     }
