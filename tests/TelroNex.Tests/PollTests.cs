@@ -29,10 +29,18 @@ namespace TelroNex.Tests
                 option => { spawned.Add(option); return spawnResult; }, () => { }, file);
         }
 
-        public void Dispose() => File.Delete(file);
+        // The enemy types and items made here are destroyed after each test, so no later world finds them.
+        static readonly List<UnityEngine.Object> Made = new List<UnityEngine.Object>();
 
-        static EnemyType Enemy(string name) { var type = ScriptableObject.CreateInstance<EnemyType>(); type.enemyName = name; return type; }
-        static Item Item(string name, bool scrap) { var item = ScriptableObject.CreateInstance<Item>(); item.itemName = name; item.isScrap = scrap; return item; }
+        public void Dispose()
+        {
+            File.Delete(file);
+            Made.ForEach(UnityEngine.Object.Destroy);
+            Made.Clear();
+        }
+
+        static EnemyType Enemy(string name) { var type = ScriptableObject.CreateInstance<EnemyType>(); type.enemyName = name; Made.Add(type); return type; }
+        static Item Item(string name, bool scrap) { var item = ScriptableObject.CreateInstance<Item>(); item.itemName = name; item.isScrap = scrap; Made.Add(item); return item; }
 
         /// <summary>Runs frames until the seconds pass or the condition holds; returns the seconds run.</summary>
         float Run(float seconds, Func<bool> until = null, bool force = false)
