@@ -31,7 +31,14 @@ namespace TelroNex.DeadVoice
             if (round == null) return;
             object local = Game.LocalPlayer(round);
             bool changed = false, localOpened = false;
-            foreach (object player in Game.Players(round) ?? Array.Empty<object>())
+            Array players = Game.Players(round) ?? Array.Empty<object>();
+            // Players of an earlier lobby (destroyed with it) leave the cycle, or the HUD would list them.
+            foreach (object gone in DeathTimes.Keys.Where(p => Array.IndexOf(players, p) < 0).ToList())
+            {
+                DeathTimes.Remove(gone);
+                LastOpen.Remove(gone);
+            }
+            foreach (object player in players)
             {
                 if (!Game.IsAlive(player)) continue;
                 if (!Game.IsDead(player) || !Game.IsControlled(player))
