@@ -33,12 +33,12 @@ namespace Unity.Netcode
         readonly List<ulong> connectedClients = new List<ulong>();
         readonly List<GameObject> prefabs = new List<GameObject>();
         readonly ConcurrentQueue<(Link link, byte[] frame)> inbox = new ConcurrentQueue<(Link, byte[])>();
-        readonly ConcurrentQueue<Link> accepted = new ConcurrentQueue<Link>();
         readonly Dictionary<ulong, Link> links = new Dictionary<ulong, Link>();
         TcpListener listener;
         Link server;
         ulong nextClientId = 1;
         ulong nextObjectId = 1;
+        bool helloPending;
 
         void Awake()
         {
@@ -69,6 +69,8 @@ namespace Unity.Netcode
             tcp.Connect(IPAddress.Loopback, port);
             server = new Link(this, tcp, ServerClientId);
             IsClient = IsListening = true;
+            // As in Netcode, the host learns of the client only from the client's first network update.
+            helloPending = true;
             return true;
         }
 
@@ -91,8 +93,8 @@ namespace Unity.Netcode
             {
                 while (listener != null)
                 {
-                    TcpClient tcp = listener.AcceptTcpClient();
-                    accepted.Enqueue(new Link(this, tcp, 0));
+                    // The link's reader delivers the client's hello.
+                    new Link(this, listener.AcceptTcpClient(), 0);
                 }
             }
             catch (Exception) { }
@@ -101,20 +103,20 @@ namespace Unity.Netcode
         // Delivers, on the main thread, what arrived since the last frame.
         void Update()
         {
-            while (accepted.TryDequeue(out Link link))
-            {
-                link.ClientId = nextClientId++;
-                links[link.ClientId] = link;
-                connectedClients.Add(link.ClientId);
-                link.Send(w => { w.Write((byte)Kind.Welcome); w.Write(link.ClientId); });
-                foreach (NetworkObject spawned in SpawnManager.SpawnedObjects.Values) SendSpawn(link, spawned);
-                OnClientConnectedCallback?.Invoke(link.ClientId);
-            }
             while (inbox.TryDequeue(out var item))
             {
                 var r = new BinaryReader(new MemoryStream(item.frame));
                 switch ((Kind)r.ReadByte())
                 {
+                    case Kind.Hello:
+                        Link link = item.link;
+                        link.ClientId = nextClientId++;
+                        links[link.ClientId] = link;
+                        connectedClients.Add(link.ClientId);
+                        link.Send(w => { w.Write((byte)Kind.Welcome); w.Write(link.ClientId); });
+                        foreach (NetworkObject spawned in SpawnManager.SpawnedObjects.Values) SendSpawn(link, spawned);
+                        OnClientConnectedCallback?.Invoke(link.ClientId);
+                        break;
                     case Kind.Welcome:
                         LocalClientId = r.ReadUInt64();
                         OnClientConnectedCallback?.Invoke(LocalClientId);
@@ -128,6 +130,13 @@ namespace Unity.Netcode
                         ReceiveSpawn(r.ReadString(), r.ReadUInt64(), new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
                         break;
                 }
+            }
+            // Sent after this frame's deliveries, so the host's answer comes in a later frame, when
+            // every behaviour has had its first Update.
+            if (helloPending)
+            {
+                helloPending = false;
+                server.Send(w => w.Write((byte)Kind.Hello));
             }
         }
 
@@ -171,7 +180,7 @@ namespace Unity.Netcode
             SpawnManager.SpawnedObjects[objectId] = networkObject;
         }
 
-        enum Kind : byte { Welcome = 1, Named = 2, Spawn = 3 }
+        enum Kind : byte { Welcome = 1, Named = 2, Spawn = 3, Hello = 4 }
 
         // One TCP connection: length-prefixed frames, read on a background thread.
         sealed class Link
