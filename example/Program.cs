@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using KickChat;
 using UnityEngine;
@@ -9,7 +10,8 @@ namespace TelroNex.Example
 {
     /// <summary>
     /// Plays the loader's and the game's part around the real plugin.
-    /// Arguments: config folder, host|join, port, Kick server URL (optional), nolethalconfig (optional).
+    /// Arguments: config folder, host|join, port, then optionally the Kick server URL, nolethalconfig,
+    /// and the GUIDs of other plugins the loader lists as loaded.
     /// Commands are read from stdin, one per line; frames run in real time between them.
     /// </summary>
     internal static class Program
@@ -18,14 +20,15 @@ namespace TelroNex.Example
         {
             if (args.Length < 3 || (args[1] != "host" && args[1] != "join"))
             {
-                Console.WriteLine("usage: TelroNex.Example <config folder> host|join <port> [kick server url] [nolethalconfig]");
+                Console.WriteLine("usage: TelroNex.Example <config folder> host|join <port> [kick server url] [nolethalconfig] [other plugin GUID ...]");
                 return 2;
             }
             // The Kick client is pointed at the given server, keeping its /app/<key>?... form.
             if (args.Length > 3 && args[3].Length > 0)
                 KickChatClient.EndpointFormat = args[3].TrimEnd('/') + "/app/{1}?protocol=7&client=js&version=8.4.0&flash=false";
-            bool lethalConfig = !(args.Length > 4 && args[4] == "nolethalconfig");
-            World world = World.Create(Path.GetFullPath(args[0]), args[1] == "host", int.Parse(args[2]), lethalConfig);
+            string[] extras = args.Skip(4).ToArray();
+            World world = World.Create(Path.GetFullPath(args[0]), args[1] == "host", int.Parse(args[2]),
+                !extras.Contains("nolethalconfig"), extras.Where(extra => extra != "nolethalconfig"));
             world.RealTime = true;
             if (world.Network.IsHost) Console.WriteLine("[example] hosting on port " + world.Network.ListenPort);
 

@@ -131,5 +131,24 @@ namespace TelroNex.Tests
                 DeadVoiceFeature.TalkSeconds.Value = talk;
             }
         }
+
+        [Fact]
+        public void StandaloneDeadVoicePluginTurnsTheFeatureOff()
+        {
+            // DeadVoice initializes once per process, so the loader's list is given to an example host.
+            string config = Path.Combine(Path.GetTempPath(), "telronex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(config);
+            File.WriteAllLines(Path.Combine(config, "examplemodder.telronex.cfg"), new[] { "[DeadVoice]", "FirstWindowOnDeath = true" });
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "TelroNex.Example.dll"), config, "host", "0", "", "velvonia.DeadVoiceWindow" })
+                start.ArgumentList.Add(arg);
+            using Process host = Process.Start(start);
+            host.StandardInput.Write("die Bob\nwait 0.5\nstatus\nquit\n");
+            string printed = host.StandardOutput.ReadToEnd();
+            if (!host.WaitForExit(20000)) host.Kill();
+            Assert.Contains("Standalone DeadVoiceWindow is installed", printed);
+            Assert.Contains("player Bob: dead volume=0 blend=1", printed);
+            Assert.Contains("dead voice: -", printed);
+        }
     }
 }
