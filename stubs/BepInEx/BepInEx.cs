@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
         /// <summary>Stand-in only: an entry for Chainloader.PluginInfos.</summary>
         public PluginInfo(BepInPlugin metadata, string location) { Metadata = metadata; Location = location; }
     }
@@ -53,7 +52,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("Plugin has no BepInPlugin attribute.");
-            Info = new PluginInfo(metadata, GetType().Assembly.Location) { Instance = this };
+            Info = new PluginInfo(metadata, GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
@@ -81,7 +80,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info   ", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error  ", data);
-        public void LogDebug(object data) => Log("Debug  ", data);
 
         void Log(string level, object data)
         {
@@ -133,14 +131,12 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
         protected ConfigEntryBase(ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description;
         }
 
@@ -189,12 +185,10 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> fileValues = new Dictionary<ConfigDefinition, string>();
-        public string ConfigFilePath { get; }
 
         /// <summary>Reads the file's [Section] and Key = Value lines, if it exists.</summary>
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))

@@ -69,13 +69,11 @@ namespace LethalConfig.ConfigItems
         readonly GenericButtonHandler handler;
         public string Section { get; }
         public string Name { get; }
-        public string ButtonText { get; }
 
         public GenericButtonConfigItem(string section, string name, string description, string buttonText, GenericButtonHandler buttonHandler) : base(null, false)
         {
             Section = section;
             Name = name;
-            ButtonText = buttonText;
             handler = buttonHandler;
         }
 

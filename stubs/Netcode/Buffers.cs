@@ -24,9 +24,6 @@ namespace Unity.Netcode
             state = new State { Data = new byte[size], MaxSize = Math.Max(size, maxSize) };
         }
 
-        public bool IsInitialized => state != null;
-        public int Length => state == null ? 0 : state.Position;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             T copy = value;
@@ -66,9 +63,6 @@ namespace Unity.Netcode
 
         public FastBufferReader(FastBufferWriter writer, Unity.Collections.Allocator allocator) : this(writer.ToArray()) { }
         internal FastBufferReader(byte[] data) { state = new State { Data = data }; }
-
-        public int Length => state.Data.Length;
-        public int Position => state.Position;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {

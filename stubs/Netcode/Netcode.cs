@@ -287,8 +287,5 @@ namespace Unity.Netcode
     {
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static int frameCount { get; internal set; }
     }
 
     public static class EngineLoop
@@ -29,19 +27,12 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             foreach (MonoBehaviour behaviour in LiveBehaviours()) if (behaviour) behaviour.RunMessage("Update");
             foreach (Coroutine coroutine in Coroutines.ToList())
                 if (Coroutines.Contains(coroutine) && Time.unscaledTime >= coroutine.ResumeAt) Step(coroutine);
             GUI.Labels.Clear();
             foreach (MonoBehaviour behaviour in LiveBehaviours()) if (behaviour) behaviour.RunMessage("OnGUI");
             Keyboard.current.ReleaseAll();
-        }
-
-        /// <summary>Runs frames of the given length until the seconds have passed.</summary>
-        public static void Run(float seconds, float deltaTime = 0.05f)
-        {
-            for (float elapsed = 0f; elapsed < seconds - 1e-4f; elapsed += deltaTime) Frame(deltaTime);
         }
 
         /// <summary>Makes the named scene the active one (objects created next belong to it) and

@@ -133,8 +133,6 @@ namespace UnityEngine
         static readonly System.Random Source = new System.Random();
         /// <summary>An int in [min, max).</summary>
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
-        public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
-        public static float value => (float)Source.NextDouble();
         public static Vector2 insideUnitCircle
         {
             get

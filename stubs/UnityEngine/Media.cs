@@ -47,7 +47,6 @@ namespace UnityEngine
         public float spatialBlend { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float pitch { get; set; } = 1f;
     }
 
     public static class GUI

@@ -16,7 +16,6 @@ namespace UnityEngine.InputSystem.Controls
     public class KeyControl
     {
         public bool wasPressedThisFrame { get; internal set; }
-        public bool isPressed => wasPressedThisFrame;
     }
 }
 
@@ -51,7 +50,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
         public bool hit { get; set; }
     }
 
@@ -72,7 +70,7 @@ namespace UnityEngine.AI
                 if (distance <= maxDistance && distance < best)
                 {
                     best = distance;
-                    hit = new NavMeshHit { position = snapped, distance = distance, hit = true };
+                    hit = new NavMeshHit { position = snapped, hit = true };
                 }
             }
             return hit.hit;
@@ -88,7 +86,6 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         public string name => handle < SceneManager.Names.Count ? SceneManager.Names[handle] : "";
-        public bool isLoaded => true;
         public GameObject[] GetRootGameObjects()
         {
             int own = handle;
