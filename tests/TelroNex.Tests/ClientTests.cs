@@ -16,10 +16,7 @@ namespace TelroNex.Tests
 
         Process Join(Harness h, params string[] settings)
         {
-            string config = Path.Combine(Path.GetTempPath(), "telronex-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(config);
-            File.WriteAllLines(Path.Combine(config, "examplemodder.telronex.cfg"), settings.SelectMany(line =>
-                new[] { "[" + line.Substring(0, line.IndexOf('.')) + "]", line.Substring(line.IndexOf('.') + 1) }));
+            string config = Harness.NewConfig(settings);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "TelroNex.Example.dll"), config, "join", h.World.Network.ListenPort.ToString() })
                 start.ArgumentList.Add(arg);
@@ -136,9 +133,7 @@ namespace TelroNex.Tests
         public void StandaloneDeadVoicePluginTurnsTheFeatureOff()
         {
             // DeadVoice initializes once per process, so the loader's list is given to an example host.
-            string config = Path.Combine(Path.GetTempPath(), "telronex-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(config);
-            File.WriteAllLines(Path.Combine(config, "examplemodder.telronex.cfg"), new[] { "[DeadVoice]", "FirstWindowOnDeath = true" });
+            string config = Harness.NewConfig("DeadVoice.FirstWindowOnDeath = true");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "TelroNex.Example.dll"), config, "host", "0", "", "velvonia.DeadVoiceWindow" })
                 start.ArgumentList.Add(arg);

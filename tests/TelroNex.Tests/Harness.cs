@@ -22,17 +22,24 @@ namespace TelroNex.Tests
         /// <param name="settings">Lines of the plugin's .cfg file, "Section.Key = value".</param>
         public Harness(bool lethalConfig = true, IEnumerable<string> otherPlugins = null, params string[] settings)
         {
-            ConfigPath = Path.Combine(Path.GetTempPath(), "telronex-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(ConfigPath);
-            File.WriteAllLines(Path.Combine(ConfigPath, World.PluginGuid + ".cfg"), settings.SelectMany(line =>
-            {
-                int dot = line.IndexOf('.');
-                return new[] { "[" + line.Substring(0, dot) + "]", line.Substring(dot + 1) };
-            }));
+            ConfigPath = NewConfig(settings);
             ManualLogSource.Written += OnLog;
             UnityEngine.Debug.Written += OnLog;
             World = World.Create(ConfigPath, true, 0, lethalConfig, otherPlugins);
             World.Output = line => { lock (log) log.Add(line); };
+        }
+
+        /// <summary>A new config folder holding the plugin's .cfg with the given "Section.Key = value" lines.</summary>
+        public static string NewConfig(params string[] settings)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "telronex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            File.WriteAllLines(Path.Combine(path, World.PluginGuid + ".cfg"), settings.SelectMany(line =>
+            {
+                int dot = line.IndexOf('.');
+                return new[] { "[" + line.Substring(0, dot) + "]", line.Substring(dot + 1) };
+            }));
+            return path;
         }
 
         void OnLog(string line) { lock (log) log.Add(line); }
