@@ -229,6 +229,7 @@ namespace TelroNex.Example
             PlayerControllerB player = Player(name);
             if (player.isPlayerDead) return;
             player.isPlayerDead = true;
+            player.isPlayerControlled = false;
             var body = new GameObject(name + "Body");
             roots.Add(body);
             body.transform.position = player.transform.position;
@@ -248,6 +249,7 @@ namespace TelroNex.Example
             PlayerControllerB player = Player(name);
             if (!player.isPlayerDead) return;
             player.isPlayerDead = false;
+            player.isPlayerControlled = true;
             if (player.deadBody != null) UnityEngine.Object.Destroy(player.deadBody.gameObject);
             player.deadBody = null;
             player.spectatedPlayerScript = null;

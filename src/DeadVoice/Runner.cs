@@ -41,7 +41,7 @@ namespace TelroNex.DeadVoice
             foreach (object player in players)
             {
                 if (!Game.IsAlive(player)) continue;
-                if (!Game.IsDead(player) || !Game.IsControlled(player))
+                if (!Game.IsDead(player))
                 {
                     // A player alive again leaves the cycle.
                     if (DeathTimes.Remove(player)) changed |= LastOpen.Remove(player);
@@ -100,7 +100,7 @@ namespace TelroNex.DeadVoice
             foreach (object player in Game.Players(round) ?? Array.Empty<object>())
             {
                 if (!Game.IsAlive(player) || player == local) continue;
-                bool dead = Game.IsDead(player) && Game.IsControlled(player);
+                bool dead = Game.IsDead(player);
                 bool open = dead && IsWindowOpen(player, out _);
                 if (localAlive && dead) Game.SetDeadVoiceAudible(player, open, DeadVoiceFeature.DeadVoiceVolume.Value);
                 if (localAlive && open && DeadVoiceFeature.EffectiveSpatialVoice) PlaceAtBody(player as PlayerControllerB);
