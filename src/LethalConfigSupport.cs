@@ -81,9 +81,7 @@ namespace TelroNex
             ConfigEntry<bool> deadVoiceSpatialVoice,
             ConfigEntry<float> deadVoiceRangeScale,
             ConfigEntry<float> deadVoiceVolumeScale,
-            ConfigEntry<bool> deadVoiceFocusCameraOnBody,
-            ConfigEntry<bool> logMenuHierarchy,
-            ConfigEntry<bool> customTitle)
+            ConfigEntry<bool> deadVoiceFocusCameraOnBody)
         {
             // Runs before any item is added. It turns off LethalConfig's automatic generation for
             // this mod's entries, so the menu shows only the items added below, with the ranges
@@ -210,8 +208,6 @@ namespace TelroNex
             LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(pollHudShowBorder, requiresRestart: false));
             LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(pollHudShowLatestVote, requiresRestart: false));
             LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(pollHudShowWhenNotHost, requiresRestart: false));
-            LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(logMenuHierarchy, requiresRestart: false));
-            LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(customTitle, requiresRestart: false));
             // This is the only item flagged as needing a restart. A change to it is shown as
             // pending until the game restarts, while every other item is marked as taking effect
             // immediately.

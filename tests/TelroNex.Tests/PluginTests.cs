@@ -34,14 +34,14 @@ namespace TelroNex.Tests
         }
 
         [Fact]
-        public void LethalConfigMenuHoldsEverySettingWithItsControlAndTheReconnectButton()
+        public void LethalConfigMenuHoldsEverySettingButTheMenuSectionWithItsControlAndTheReconnectButton()
         {
             using var h = new Harness();
             var items = LethalConfigManager.Items;
             BaseConfigItem Item(string key) => items.Single(i => i.BaseConfigEntry?.Definition.Key == key);
             Assert.True(LethalConfigManager.AutoGenSkipped);
             foreach (var definition in h.Plugin.Config.Keys)
-                Assert.Contains(items, i => definition.Equals(i.BaseConfigEntry?.Definition));
+                Assert.Equal(definition.Section != "Menu", items.Any(i => definition.Equals(i.BaseConfigEntry?.Definition)));
             var cooldown = Assert.IsType<FloatSliderConfigItem>(Item("UserCooldownSeconds"));
             Assert.Equal((0f, 300f, false), (cooldown.Options.Min, cooldown.Options.Max, cooldown.RequiresRestart));
             var talk = Assert.IsType<FloatSliderConfigItem>(Item("TalkSeconds"));
