@@ -2,6 +2,7 @@
 // Allocator: real byte buffers. Like Netcode's, copies of a buffer share one state, so a
 // `using` copy still writes to the same bytes. Not Unity Netcode.
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Unity.Collections
@@ -27,7 +28,7 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             T copy = value;
-            Span<byte> target = Reserve(Marshal.SizeOf<T>());
+            Span<byte> target = Reserve(Unsafe.SizeOf<T>());
             MemoryMarshal.Write(target, ref copy);
         }
 
@@ -66,7 +67,7 @@ namespace Unity.Netcode
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            value = MemoryMarshal.Read<T>(Take(Marshal.SizeOf<T>()));
+            value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
         }
 
         public void ReadByteSafe(out byte value) { value = Take(1)[0]; }
