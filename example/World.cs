@@ -31,6 +31,8 @@ namespace TelroNex.Example
         static readonly Vector3 OutsideSpot = new Vector3(0f, 0f, 0f), InsideSpot = new Vector3(0f, -200f, 0f);
 
         readonly List<GameObject> roots = new List<GameObject>();
+        // What the example built for the scene loaded last; the next scene load replaces it.
+        GameObject sceneCanvas;
         // Enemy types, items, levels and prefabs: loaded assets that outlive scenes.
         readonly List<UnityEngine.Object> assets = new List<UnityEngine.Object>();
         public Plugin Plugin { get; private set; }
@@ -261,10 +263,11 @@ namespace TelroNex.Example
         /// <summary>Loads a scene; MainMenu gets its header image and button texts.</summary>
         public void LoadScene(string name)
         {
+            if (sceneCanvas != null) UnityEngine.Object.Destroy(sceneCanvas);
             var scene = EngineLoop.BeginScene(name);
             if (name == "MainMenu")
             {
-                GameObject canvas = new GameObject("Canvas", typeof(RectTransform));
+                GameObject canvas = sceneCanvas = new GameObject("Canvas", typeof(RectTransform));
                 roots.Add(canvas);
                 var original = Sprite.Create(new Texture2D(1024, 256, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1024f, 256f), new Vector2(0.5f, 0.5f));
                 original.name = "LCTitleHeader";
