@@ -1171,9 +1171,9 @@ namespace TelroNex
             if (!rm.IsServer) { reason = "not the host"; return false; }
             if (!sor.shipHasLanded) { reason = "ship hasn't landed"; return false; }
 
-            // blocklist
+            // blocklist, matched as typed and through its alias, so "bracken" blocks flowerman
             var blocked = new HashSet<string>(blocklist.Value.Split(',').Select(Norm));
-            if (blocked.Contains(Norm(type.enemyName)))
+            if (blocked.Contains(Norm(type.enemyName)) || blocklist.Value.Split(',').Any(s => TryResolveEnemyType(s, out EnemyType b) && b == type))
             { reason = $"{type.enemyName} is blocked"; return false; }
 
             // Some outside enemies spawn from a level nest object; skip offerings the current moon cannot host.

@@ -20,11 +20,14 @@ namespace TelroNex.Tests
         [Fact]
         public void BlocklistHoldsEnemyNames()
         {
-            using var h = new Harness(true, null, "Limits.Blocklist = Puffer, Jester");
+            using var h = new Harness(true, null, "Limits.Blocklist = Puffer, Jester, bracken");
             h.World.Land();
             h.World.SetInside("Alice", true);
             Chat(h, "a", "!spawn jester");
             Assert.True(Rejected(h, "a: Jester is blocked"));
+            // An alias on the blocklist blocks its enemy by any name.
+            Chat(h, "a", "!spawn flowerman");
+            Assert.True(Rejected(h, "a: Flowerman is blocked"));
             Assert.Empty(h.World.Rounds.SpawnedEnemies);
         }
 
