@@ -1173,7 +1173,7 @@ namespace TelroNex
 
             // blocklist, matched as typed and through its alias, so "bracken" blocks flowerman
             var blocked = new HashSet<string>(blocklist.Value.Split(',').Select(Norm));
-            if (blocked.Contains(Norm(type.enemyName)) || blocklist.Value.Split(',').Any(s => TryResolveEnemyType(s, out EnemyType b) && b == type))
+            if (blocked.Contains(Norm(type.enemyName)) || blocked.Any(s => TryResolveEnemyType(s, out EnemyType b) && b == type))
             { reason = $"{type.enemyName} is blocked"; return false; }
 
             // Some outside enemies spawn from a level nest object; skip offerings the current moon cannot host.
