@@ -594,9 +594,9 @@ namespace TelroNex
             // Item and scrap names get a kind prefix led by a control character. Enemy names pass
             // through unchanged.
             if (kind == OptionKind.Item)
-                return "\u001FDalvatixItem:" + name;
+                return PollOption.NetworkItemPrefix + name;
             if (kind == OptionKind.Scrap)
-                return "\u001FDalvatixScrap:" + name;
+                return PollOption.NetworkScrapPrefix + name;
             return name;
         }
 

@@ -378,16 +378,16 @@ namespace TelroNex
         private static string ColorizeOptionName(string name, OptionKind kind, string enemyNameColor, string itemNameColor, string scrapNameColor)
         {
             // A sentinel prefix supplied with the option name decides the option kind.
-            if (!string.IsNullOrEmpty(name) && name.StartsWith("\u001FDalvatixItem:", StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(name) && name.StartsWith(PollOption.NetworkItemPrefix, StringComparison.Ordinal))
             {
                 kind = OptionKind.Item;
                 // The prefix is removed so the name lookup sees the bare name.
-                name = name.Substring("\u001FDalvatixItem:".Length);
+                name = name.Substring(PollOption.NetworkItemPrefix.Length);
             }
-            else if (!string.IsNullOrEmpty(name) && name.StartsWith("\u001FDalvatixScrap:", StringComparison.Ordinal))
+            else if (!string.IsNullOrEmpty(name) && name.StartsWith(PollOption.NetworkScrapPrefix, StringComparison.Ordinal))
             {
                 kind = OptionKind.Scrap;
-                name = name.Substring("\u001FDalvatixScrap:".Length);
+                name = name.Substring(PollOption.NetworkScrapPrefix.Length);
             }
             // These default colours are used whenever the configured value is not strict
             // "#RRGGBB".
