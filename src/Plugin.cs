@@ -996,8 +996,7 @@ namespace TelroNex
                 // The buffer holds exactly the version, object id and value: 4 + 8 + 4 = 16 bytes.
                 using (var writer = new FastBufferWriter(sizeof(int) + sizeof(ulong) + sizeof(int), Unity.Collections.Allocator.Temp))
                 {
-                    int protocolVersion = ScrapValueProtocolVersion;
-                    writer.WriteValueSafe(protocolVersion);
+                    writer.WriteValueSafe(ScrapValueProtocolVersion);
                     writer.WriteValueSafe(networkObjectId);
                     writer.WriteValueSafe(value);
                     // The host already set the value locally; only clients need the message.

@@ -328,18 +328,16 @@ namespace TelroNex
                     : new PollPoolDiagnostics();
                 IList<EnemyType> enemyRows = candidatePool != null ? candidatePool.Enemies : null;
                 if (enemyRows == null) enemyRows = new List<EnemyType>();
-                IList<EnemyType> enemyList = enemyRows;
                 // Duplicates by normalized name collapse to the first occurrence in pool order.
                 // Null rows are dropped.
-                List<PollOption> enemyPool = enemyList
+                List<PollOption> enemyPool = enemyRows
                     .Where(type => type != null)
                     .GroupBy(type => Plugin.Norm(type.enemyName))
                     .Select(group => group.First())
                     .Select(type => new PollOption { Kind = OptionKind.Enemy, Enemy = type }).ToList();
                 IList<Item> itemRows = candidatePool != null ? candidatePool.Items : null;
                 if (itemRows == null) itemRows = new List<Item>();
-                IList<Item> itemList = itemRows;
-                List<PollOption> itemPool = itemList
+                List<PollOption> itemPool = itemRows
                     .Where(item => item != null)
                     .GroupBy(item => Plugin.Norm(item.itemName))
                     .Select(group => group.First())

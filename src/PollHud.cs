@@ -97,8 +97,7 @@ namespace TelroNex
 
                 // The height is measured at the width the text actually gets after padding on both
                 // sides.
-                float textIndent = textPadding;
-                float textWidth = Mathf.Max(1f, width - textIndent * 2f);
+                float textWidth = Mathf.Max(1f, width - textPadding * 2f);
                 float height = _text.GetPreferredValues(_text.text, textWidth, 0f).y;
 
                 RectTransform rect = (RectTransform)_widgetObject.transform;
