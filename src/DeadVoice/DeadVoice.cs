@@ -287,8 +287,8 @@ namespace TelroNex.DeadVoice
         {
             if (!_settingsReady) return;
             DalvatixNet.Update(SettingsMessageName,
-                (Unity.Netcode.CustomMessagingManager.HandleNamedMessageDelegate)ReceiveSettings,
-                (Action<ulong>)SendSettingsToClient,
+                ReceiveSettings,
+                SendSettingsToClient,
                 Log == null ? (Action<string>)null : Log.LogWarning);
 
             if (_lastLobbyGeneration != DalvatixNet.LobbyGeneration)
