@@ -453,10 +453,10 @@ Zed Dog = Zed Kopek
         {
             // The default-font replacements always run first, so ğ ş ı İ are gone before the font
             // is queried. A null font gets only those replacements.
-            string step1 = ForDefaultFont(text);
-            if (font == null) return step1;
-            StringBuilder sb = new StringBuilder(step1.Length);
-            foreach (char c in step1)
+            string defaultFontText = ForDefaultFont(text);
+            if (font == null) return defaultFontText;
+            StringBuilder sb = new StringBuilder(defaultFontText.Length);
+            foreach (char c in defaultFontText)
             {
                 // Checked per character, so a font missing only some accents keeps the others.
                 if (font.HasCharacter(c))

@@ -877,10 +877,10 @@ namespace TelroNex
                 bool spawned = TrySpawn("poll", winner.Enemy, false, out string enemyReason, out PlayerControllerB enemyTarget);
                 return new PollSpawnResult { Spawned = spawned, FailureReason = enemyReason, TargetPlayerName = enemyTarget != null ? enemyTarget.playerUsername : null };
             }
-            bool spawned2 = winner.Kind == OptionKind.Scrap
+            bool itemSpawned = winner.Kind == OptionKind.Scrap
                 ? TryGiveScrap("poll", winner.Item, out string reason, out PlayerControllerB target)
                 : TryGiveItem("poll", winner.Item, out reason, out target);
-            return new PollSpawnResult { Spawned = spawned2, FailureReason = reason, FailureReasonCode = spawned2 ? PollFailureReasonCode.None : GetItemFailureReasonCode(reason), TargetPlayerName = target != null ? target.playerUsername : null };
+            return new PollSpawnResult { Spawned = itemSpawned, FailureReason = reason, FailureReasonCode = itemSpawned ? PollFailureReasonCode.None : GetItemFailureReasonCode(reason), TargetPlayerName = target != null ? target.playerUsername : null };
         }
 
         /// <summary>
