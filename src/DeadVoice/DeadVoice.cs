@@ -272,7 +272,7 @@ namespace TelroNex.DeadVoice
             runnerObj.hideFlags = HideFlags.HideAndDontSave;
             UnityEngine.Object.DontDestroyOnLoad(runnerObj);
             runnerObj.AddComponent<Runner>();
-            Log.LogInfo("DeadVoiceWindow 1.0.0 loaded.");
+            Log.LogInfo(NAME + " " + VERSION + " loaded.");
         }
 
         private static void OnSyncedSettingChanged(object sender, EventArgs args)
@@ -518,7 +518,7 @@ namespace TelroNex.DeadVoice
             }
         }
 
-        // Postfix 1: override voice mute states/volumes and rebuild talk timers.
+        // Postfix: override voice mute states/volumes and rebuild talk timers.
         private static void VoicePostfix(object __instance)
         {
             // When disabled, the game's own voice results are left exactly as it computed them.
